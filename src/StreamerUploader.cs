@@ -16,7 +16,7 @@ namespace EFT_FPS_PLZ
     /// </summary>
     public static class StreamerUploader
     {
-        private const string WorkerBaseUrl = "https://preset-worker.example";
+        internal static string WorkerBaseUrl => Environment.GetEnvironmentVariable("EFT_FPS_PLZ_WORKER_URL") ?? "https://preset-worker.example";
 
         /// <summary>
         /// One client is shared by every call here; the per-request timeouts come from the

@@ -1,0 +1,3 @@
+namespace EFT_FPS_PLZ;
+
+public enum CpuVendor { Unknown, Intel, AMD }

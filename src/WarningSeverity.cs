@@ -1,0 +1,3 @@
+namespace EFT_FPS_PLZ;
+
+public enum WarningSeverity { Info, Warning, Critical }
