@@ -10,7 +10,7 @@ namespace EFT_FPS_PLZ;
 /// Live readings for the tuner, the FPS tracker and the warnings. Every reading is -1 when there is
 /// none.
 /// </summary>
-public sealed class HardwareMetrics : IDisposable
+public sealed class HardwareMetrics
 {
     private readonly object _lock = new();
     private PerformanceCounter? _cpuCounter;
@@ -112,15 +112,5 @@ public sealed class HardwareMetrics : IDisposable
             return hottest;
         }
         catch { return -1; }
-    }
-
-    public void Dispose()
-    {
-        lock (_lock)
-        {
-            _cpuCounter?.Dispose();
-            foreach (var c in _gpuCounters.Values) c.Dispose();
-            _gpuCounters.Clear();
-        }
     }
 }

@@ -6,7 +6,7 @@ namespace EFT_FPS_PLZ;
 /// Polls every 2 s for the process named Settings.SelectedGame: captures its exe path into the
 /// game's profile and applies the profile's saved tune once per game process.
 /// </summary>
-public sealed class ProcessMonitor : IDisposable
+public sealed class ProcessMonitor
 {
     private readonly Settings _settings;
     private readonly object _pollLock = new();
@@ -128,6 +128,4 @@ public sealed class ProcessMonitor : IDisposable
             .Select(g => (g.ProcessName, g.DisplayName))
             .ToList();
     }
-
-    public void Dispose() => Stop();
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace EFT_FPS_PLZ;
 
 /// <summary>
@@ -8,7 +6,8 @@ namespace EFT_FPS_PLZ;
 /// </summary>
 public sealed class SessionStats
 {
-    public const float HighCpuUsagePct = 90f;
+    private const float HighCpuUsagePct = 90f;
+    private float _highCpuStreakSeconds;
 
     public float PeakMemUsedPct { get; set; }
     public float MaxCpuTempC { get; set; }
@@ -16,19 +15,16 @@ public sealed class SessionStats
     public float MaxHighCpuStreakSeconds { get; set; }
     public DateTime? EndUtc { get; set; }
 
-    [JsonIgnore]
-    public float HighCpuStreakSeconds { get; private set; }
-
     /// <summary>
-    /// Keeps the peaks; CPU usage at or above 90 % lengthens the running streak by the sample's
-    /// seconds, anything lower ends it.
+    /// One second's sample: the peaks are kept; CPU usage at or above 90 % lengthens the running
+    /// streak, anything lower ends it.
     /// </summary>
-    public void AddSample(float memUsedPct, float cpuTempC, float gpuTempC, float cpuUsagePct, float seconds = 1f)
+    public void AddSample(float memUsedPct, float cpuTempC, float gpuTempC, float cpuUsagePct)
     {
         PeakMemUsedPct = Math.Max(PeakMemUsedPct, memUsedPct);
         MaxCpuTempC = Math.Max(MaxCpuTempC, cpuTempC);
         MaxGpuTempC = Math.Max(MaxGpuTempC, gpuTempC);
-        HighCpuStreakSeconds = cpuUsagePct >= HighCpuUsagePct ? HighCpuStreakSeconds + seconds : 0f;
-        MaxHighCpuStreakSeconds = Math.Max(MaxHighCpuStreakSeconds, HighCpuStreakSeconds);
+        _highCpuStreakSeconds = cpuUsagePct >= HighCpuUsagePct ? _highCpuStreakSeconds + 1f : 0f;
+        MaxHighCpuStreakSeconds = Math.Max(MaxHighCpuStreakSeconds, _highCpuStreakSeconds);
     }
 }

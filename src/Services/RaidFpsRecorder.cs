@@ -4,19 +4,17 @@ namespace EFT_FPS_PLZ.Services;
 /// Joins the raid watcher to the FPS tracker: a raid's start opens a capture, its end stores the
 /// raid's FPS figures in the raid history and raises RaidRecorded.
 /// </summary>
-public sealed class RaidFpsRecorder : IDisposable
+public sealed class RaidFpsRecorder
 {
-    private readonly RaidLifecycleWatcher _watcher;
     private readonly FpsTrackerService _tracker;
 
     public event Action<RaidEntry>? RaidRecorded;
 
     public RaidFpsRecorder(RaidLifecycleWatcher watcher, FpsTrackerService tracker)
     {
-        _watcher = watcher;
         _tracker = tracker;
-        _watcher.RaidStarted += OnRaidStarted;
-        _watcher.RaidEnded += OnRaidEnded;
+        watcher.RaidStarted += OnRaidStarted;
+        watcher.RaidEnded += OnRaidEnded;
     }
 
     /// <summary>A raid already running when watching began is only partly covered.</summary>
@@ -72,10 +70,4 @@ public sealed class RaidFpsRecorder : IDisposable
         mode is PresentMonRunner.PresentMode.HardwareLegacyFlip
             or PresentMonRunner.PresentMode.HardwareIndependentFlip
             or PresentMonRunner.PresentMode.HardwareComposedIndependentFlip;
-
-    public void Dispose()
-    {
-        _watcher.RaidStarted -= OnRaidStarted;
-        _watcher.RaidEnded -= OnRaidEnded;
-    }
 }

@@ -73,7 +73,7 @@ public class CpuTests
         Assert.NotEqual(0, tunedMask); // needs two or more CPUs
 
         var game = TestEnvironment.StartNamedProcess(name);
-        using var monitor = new ProcessMonitor(settings);
+        var monitor = new ProcessMonitor(settings);
         var captured = new List<GameProfile>();
         monitor.ExePathCaptured += (_, p) => { lock (captured) captured.Add(p); };
         try
@@ -98,6 +98,7 @@ public class CpuTests
         finally { TestEnvironment.Kill(game); }
         Assert.True(TestEnvironment.WaitUntil(() => !monitor.IsGameRunning));
         Assert.Equal(0, monitor.GamePid);
+        monitor.Stop();
     }
 
     [Fact]

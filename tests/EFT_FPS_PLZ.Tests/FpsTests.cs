@@ -67,7 +67,7 @@ public class FpsTests
             GameLogs.Append(session, "application", ("2026-03-01 18:02:00.000", "Info", GameLogs.GameStarted));
 
         using var watcher = new RaidLifecycleWatcher(settings);
-        using var recorder = new RaidFpsRecorder(watcher, tracker);
+        var recorder = new RaidFpsRecorder(watcher, tracker);
         bool started = false;
         RaidEntry? recorded = null;
         watcher.RaidStarted += (_, _) => started = true;
