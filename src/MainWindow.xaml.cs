@@ -24,7 +24,6 @@ public partial class MainWindow : Window
     private readonly ProcessMonitor _monitor;
     private readonly FpsTrackerService _tracker;
     private readonly RaidLifecycleWatcher _watcher;
-    private readonly RaidFpsRecorder _recorder;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly CpuInfo _cpu = CpuInfo.Detect();
     private readonly AffinityTunerEngine _tuner;
@@ -45,8 +44,8 @@ public partial class MainWindow : Window
         _tracker = new FpsTrackerService(_metrics, () => _monitor.GamePid, Log);
         _tracker.Start();
         _watcher = new RaidLifecycleWatcher(_settings, Log);
-        _recorder = new RaidFpsRecorder(_watcher, _tracker);
-        _recorder.RaidRecorded += _ => Dispatcher.BeginInvoke(new Action(() => RefreshRaids(false)));
+        var recorder = new RaidFpsRecorder(_watcher, _tracker);
+        recorder.RaidRecorded += _ => Dispatcher.BeginInvoke(new Action(() => RefreshRaids(false)));
         _watcher.Start();
         RaidHistoryCache.ClearStalePreliminaryFps();
         NvidiaDigitalVibrance.CaptureDefault();
