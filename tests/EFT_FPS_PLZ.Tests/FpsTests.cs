@@ -33,8 +33,20 @@ public class FpsTests
             Row(TrackedPid, "Composed: Flip", "20.0"),
             Row(TrackedPid, "Composed: Flip", "20.0"));
 
+        // Rows streamed while no capture is open are not kept (Stop leaves the buffers as they are).
+        Thread.Sleep(500);
+        tracker.Stop();
+        Thread.Sleep(200);
+        var outside = tracker.FinishRaidCapture();
+        Assert.Empty(outside.Fps);
+        Assert.Empty(outside.Modes);
+
+        Assert.True(tracker.Start());
         tracker.BeginRaidCapture();
         Thread.Sleep(800);
+        // Stopping first lets rows already being handled land before the buffers are read.
+        tracker.Stop();
+        Thread.Sleep(200);
         var capture = tracker.FinishRaidCapture();
 
         Assert.True(capture.Fps.Count >= 8, $"only {capture.Fps.Count} samples");
@@ -45,11 +57,6 @@ public class FpsTests
         Assert.Equal(runs, capture.Modes.Count);
         Assert.Equal(Mode.HardwareIndependentFlip, capture.Modes[0].Mode);
         Assert.All(capture.Modes.Zip(capture.Modes.Skip(1)), p => Assert.NotEqual(p.First.Mode, p.Second.Mode));
-
-        Thread.Sleep(300);
-        var outside = tracker.FinishRaidCapture();
-        Assert.Empty(outside.Fps);
-        Assert.Empty(outside.Modes);
     }
 
     /// <summary>
@@ -66,7 +73,8 @@ public class FpsTests
         if (startedBeforeWatching)
             GameLogs.Append(session, "application", ("2026-03-01 18:02:00.000", "Info", GameLogs.GameStarted));
 
-        using var watcher = new RaidLifecycleWatcher(settings);
+        bool folderFound = false;
+        using var watcher = new RaidLifecycleWatcher(settings, m => folderFound |= m.Contains("active folder"));
         var recorder = new RaidFpsRecorder(watcher, tracker);
         bool started = false;
         RaidEntry? recorded = null;
@@ -75,7 +83,7 @@ public class FpsTests
         watcher.Start();
         if (!startedBeforeWatching)
         {
-            Assert.True(TestEnvironment.WaitUntil(() => watcher.IsRunning));
+            Assert.True(TestEnvironment.WaitUntil(() => folderFound));
             Thread.Sleep(500); // the first tick's baseline parse
             GameLogs.Append(session, "application", ("2026-03-01 18:02:00.000", "Info", GameLogs.GameStarted));
         }

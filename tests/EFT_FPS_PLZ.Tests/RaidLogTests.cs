@@ -101,13 +101,13 @@ public class RaidLogTests
 
         var started = new List<(RaidEntry Raid, bool Replay)>();
         var ended = new List<RaidEntry>();
-        var log = new List<string>();
-        using var watcher = new RaidLifecycleWatcher(settings, m => { lock (log) log.Add(m); });
+        bool folderFound = false;
+        using var watcher = new RaidLifecycleWatcher(settings, m => folderFound |= m.Contains("active folder"));
         watcher.RaidStarted += (r, replay) => { lock (started) started.Add((r, replay)); };
         watcher.RaidEnded += r => { lock (ended) ended.Add(r); };
         watcher.Start();
-        Assert.True(TestEnvironment.WaitUntil(() => { lock (log) return log.Any(m => m.Contains("active folder")); }));
-        Thread.Sleep(300); // let the first tick finish its baseline parse
+        Assert.True(TestEnvironment.WaitUntil(() => folderFound));
+        Thread.Sleep(500); // the first tick's baseline parse
 
         GameLogs.Append(session, "application", ("2026-08-05 03:04:00.000", "Info", GameLogs.GameStarted));
         Assert.True(TestEnvironment.WaitUntil(() => { lock (started) return started.Count == 1; }));
