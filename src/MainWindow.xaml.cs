@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         RefreshGames();
         InitStreamer();
         RefreshRaids(false);
-        RefreshWarningsAndBlockers();
+        RefreshWarningsAndBlockers(_metrics.GetMemoryUsedPct(), _metrics.GetCpuTemperatureC(), _metrics.GetGpuTemperatureC());
 
         UpdateChecker.AvailabilityChanged += OnUpdateAvailabilityChanged;
         OnUpdateAvailabilityChanged();
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
 
     // ── Warnings, blockers and the 1 s timer ─────────────────────────────────
 
-    private void RefreshWarningsAndBlockers()
+    private void RefreshWarningsAndBlockers(float memUsedPct, float cpuTempC, float gpuTempC)
     {
         var profile = _settings.GetProfile(_settings.SelectedGame);
         float freeGb = 0, totalGb = 0;
@@ -595,8 +595,8 @@ public partial class MainWindow : Window
             }
         }
         catch { }
-        var warnings = WarningChecks.Compute(_settings, profile, _metrics.GetMemoryUsedPct(), freeGb, totalGb,
-            _metrics.GetCpuTemperatureC(), _metrics.GetGpuTemperatureC(), _monitor.IsGameRunning,
+        var warnings = WarningChecks.Compute(_settings, profile, memUsedPct, freeGb, totalGb,
+            cpuTempC, gpuTempC, _monitor.IsGameRunning,
             _settings.LeqEnabled, _settings.LeqDeviceGuid, GpuVendorDetector.HasNvidiaGpu());
         lstWarnings.ItemsSource = warnings.Select(w => new WarningViewModel(w)).ToList();
         txtNoWarnings.Text = warnings.Count == 0 ? L("WarningsNone") : "";
@@ -610,18 +610,22 @@ public partial class MainWindow : Window
         bool running = _monitor.IsGameRunning;
         txtGameState.Text = running ? string.Format(L("GameRunning"), _monitor.GamePid) : L("GameNotRunning");
         btnTuneStart.IsEnabled = running && _tuneCts == null;
+        bool warningsDue = ++_ticks % 5 == 0;
+        // One reading a tick serves both the session sample and the warnings.
+        float mem = -1, cpuTemp = -1, gpuTemp = -1;
+        if (running || warningsDue)
+            (mem, cpuTemp, gpuTemp) = (_metrics.GetMemoryUsedPct(), _metrics.GetCpuTemperatureC(), _metrics.GetGpuTemperatureC());
         if (running)
         {
             _sessionActive = true;
-            _settings.CurrentSession.AddSample(_metrics.GetMemoryUsedPct(), _metrics.GetCpuTemperatureC(),
-                _metrics.GetGpuTemperatureC(), _metrics.GetCpuUsage());
+            _settings.CurrentSession.AddSample(mem, cpuTemp, gpuTemp, _metrics.GetCpuUsage());
         }
         else if (_sessionActive)
         {
             _sessionActive = false;
             _settings.EndSession();
         }
-        if (++_ticks % 5 == 0) RefreshWarningsAndBlockers();
+        if (warningsDue) RefreshWarningsAndBlockers(mem, cpuTemp, gpuTemp);
     }
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)

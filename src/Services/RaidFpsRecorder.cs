@@ -59,6 +59,7 @@ public sealed class RaidFpsRecorder
         for (int i = 0; i < capture.Modes.Count; i++)
         {
             if (!IsHardwareFlip(capture.Modes[i].Mode)) continue;
+            // A row handled while the capture closed can leave a transition past the last sample.
             long from = Math.Max(first, capture.Modes[i].TimestampUtcTicks);
             long to = i + 1 < capture.Modes.Count ? capture.Modes[i + 1].TimestampUtcTicks : last;
             flipTicks += Math.Max(0, Math.Min(to, last) - from);
