@@ -54,7 +54,7 @@ public static class NvidiaSettings
 
     /// <summary>
     /// Reads the driver profile of this exe; DeviceTypeRebar is true when its rBAR feature setting
-    /// is 1. Throws when the driver cannot be read.
+    /// is 1. A missing profile or setting means off. Throws when the driver cannot be read.
     /// </summary>
     public static GameProfileState ReadGameProfileState(string exeName)
     {
@@ -62,6 +62,8 @@ public static class NvidiaSettings
         using var session = DriverSettingsSession.CreateAndLoad();
         var profile = session.FindApplicationProfile(exeName);
         if (profile == null) return new GameProfileState(false);
-        return new GameProfileState(Convert.ToUInt32(profile.GetSetting(RebarFeatureSettingId).CurrentValue) == 1);
+        var setting = profile.GetSetting(RebarFeatureSettingId);
+        if (setting == null) return new GameProfileState(false);
+        return new GameProfileState(Convert.ToUInt32(setting.CurrentValue) == 1);
     }
 }

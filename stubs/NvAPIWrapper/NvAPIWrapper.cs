@@ -73,10 +73,8 @@ namespace NvAPIWrapper.DRS
     {
         private readonly Dictionary<uint, ProfileSetting> _settings = new();
 
-        public ProfileSetting GetSetting(uint settingId) =>
-            _settings.TryGetValue(settingId, out var s)
-                ? s
-                : throw new KeyNotFoundException($"Setting 0x{settingId:X8} is not set in this profile");
+        // Null when the profile does not hold the setting.
+        public ProfileSetting? GetSetting(uint settingId) => _settings.GetValueOrDefault(settingId);
     }
 
     public sealed class DriverSettingsSession : IDisposable
