@@ -82,13 +82,16 @@ public static class WindowsDisplayControl
             .ToList();
     }
 
-    /// <summary>HDR is the advancedColorEnabled bit (1) of each display's advanced color info.</summary>
-    public static (string Summary, bool On) ReadHdrSummary() => ReadAdvancedColorBit(1u << 1, "HDR");
+    /// <summary>
+    /// HDR is the advancedColorEnabled bit (1) of each display's advanced color info with
+    /// wideColorEnforced (2) clear; both set is SDR with automatic color management.
+    /// </summary>
+    public static (string Summary, bool On) ReadHdrSummary() => ReadAdvancedColorBits(1u << 1 | 1u << 2, 1u << 1, "HDR");
 
     /// <summary>Automatic color management is the wideColorEnforced bit (2).</summary>
-    public static (string Summary, bool On) ReadAcmSummary() => ReadAdvancedColorBit(1u << 2, "ACM");
+    public static (string Summary, bool On) ReadAcmSummary() => ReadAdvancedColorBits(1u << 2, 1u << 2, "ACM");
 
-    private static (string Summary, bool On) ReadAdvancedColorBit(uint bit, string label)
+    private static (string Summary, bool On) ReadAdvancedColorBits(uint mask, uint expected, string label)
     {
         int on = 0, total = 0;
         foreach (var path in GetActivePaths())
@@ -102,7 +105,7 @@ public static class WindowsDisplayControl
             };
             if (DisplayConfigGetDeviceInfo(ref info) != 0) continue;
             total++;
-            if ((info.value & bit) != 0) on++;
+            if ((info.value & mask) == expected) on++;
         }
         return ($"{label} on for {on} of {total} display(s)", on > 0);
     }
