@@ -49,12 +49,14 @@ public static class Mhc2ProfileApplier
                 {
                     int hr = ColorProfileAddDisplayAssociation(WCS_PROFILE_MANAGEMENT_SCOPE_CURRENT_USER, ProfileName,
                         path.SourceAdapter, path.SourceId, setAsDefault: true, associateAsAdvancedColor: false);
-                    if (hr != 0) return (false, $"ColorProfileAddDisplayAssociation failed (0x{hr:X8})");
+                    if (hr != 0) { RemoveAll(); return (false, $"ColorProfileAddDisplayAssociation failed (0x{hr:X8})"); }
                     Associations.Add((path.SourceAdapter, path.SourceId));
                 }
-                return Associations.Count > 0 ? (true, null) : (false, "No active displays");
+                if (Associations.Count > 0) return (true, null);
+                RemoveAll();
+                return (false, "No active displays");
             }
-            catch (Exception ex) { return (false, ex.Message); }
+            catch (Exception ex) { RemoveAll(); return (false, ex.Message); }
         }
     }
 
