@@ -17,7 +17,7 @@ public static class NvidiaDigitalVibrance
     /// Static for the process lifetime and never cleared. Once set, later captures cannot replace
     /// it.
     /// </summary>
-    private static int? _capturedDefault; // native DV level of the first display at first capture
+    private static int[]? _capturedDefault; // native DV level of each display, in display order, at first capture
 
     /// <summary>
     /// Captures the current DV level on first call. Subsequent calls are no-ops,
@@ -31,11 +31,11 @@ public static class NvidiaDigitalVibrance
             NVIDIA.Initialize();
             var display = Display.GetDisplays().FirstOrDefault();
             if (display == null) return false;
-            // Only the first display's level is recorded. Restore later writes this single native
-            // value to every display.
+            // Each display's own level is recorded, so Restore writes every display back to its own
+            // native value.
             if (_capturedDefault == null)
             {
-                _capturedDefault = display.DigitalVibranceControl.CurrentLevel;
+                _capturedDefault = Display.GetDisplays().Select(d => d.DigitalVibranceControl.CurrentLevel).ToArray();
             }
             return true;
         }
@@ -91,18 +91,19 @@ public static class NvidiaDigitalVibrance
 
     public static (bool ok, string? err) Restore()
     {
-        // A capture must have happened first. The stored value is a native level, not a 0..100
-        // user value.
+        // A capture must have happened first. The stored values are native levels, not 0..100
+        // user values.
         if (_capturedDefault == null) return (false, "No default captured");
         if (!GpuVendorDetector.HasNvidiaGpu()) return (false, "No NVIDIA GPU detected");
         try
         {
             NVIDIA.Initialize();
             var displays = Display.GetDisplays();
-            // With no displays the loop does nothing and the result is still success.
-            foreach (var d in displays)
+            // With no displays the loop does nothing and the result is still success. A display
+            // added after the capture has no recorded level and is left as it is.
+            for (int i = 0; i < displays.Length && i < _capturedDefault.Length; i++)
             {
-                d.DigitalVibranceControl.CurrentLevel = _capturedDefault.Value;
+                displays[i].DigitalVibranceControl.CurrentLevel = _capturedDefault[i];
             }
             return (true, null);
         }
