@@ -159,9 +159,10 @@ public sealed class FpsTrackerService : IDisposable
         }
 
         _cts = new CancellationTokenSource();
+        var token = _cts.Token; // taken now, so a later Stop() or Start() can't swap the field under the task
 
         // GPU utilization sampler — ~1 Hz; records samples only while capturing.
-        _ = Task.Run(() => GpuSampleLoop(_cts.Token));
+        _ = Task.Run(() => GpuSampleLoop(token));
         return true;
     }
 
