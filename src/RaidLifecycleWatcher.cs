@@ -95,8 +95,17 @@ namespace EFT_FPS_PLZ
                     _activeFolder = folder;
                     _log?.Invoke($"RaidLifecycle: active folder = {Path.GetFileName(folder)}");
                     // A new folder resets the baseline so its open raid is reported as a replayed
-                    // start.
-                    lock (_stateLock) { _lastState = new Dictionary<string, RaidEntry>(StringComparer.OrdinalIgnoreCase); _firstTick = true; }
+                    // start; raids left open in the old folder are ended first, as Stop does.
+                    List<RaidEntry> unfinished;
+                    lock (_stateLock)
+                    {
+                        unfinished = _lastState.Values
+                            .Where(r => r.RaidStartUtc.HasValue && (!r.RaidEndUtc.HasValue || !r.HasExplicitEnd))
+                            .ToList();
+                        _lastState = new Dictionary<string, RaidEntry>(StringComparer.OrdinalIgnoreCase); _firstTick = true;
+                    }
+                    foreach (var u in unfinished)
+                    { try { RaidEnded?.Invoke(u); } catch (Exception ex) { _log?.Invoke($"RaidLifecycle: RaidEnded handler threw — {ex.Message}"); } }
                 }
 
                 var current = RaidLogParser.ParseSession(folder).Where(r => !r.MenuOnly).ToList();
