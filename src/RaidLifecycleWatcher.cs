@@ -119,6 +119,8 @@ namespace EFT_FPS_PLZ
 
                 lock (_stateLock)
                 {
+                    // Stop may have run while this tick parsed; its cleared state then stays cleared.
+                    if (!_running) return;
                     bool first = _firstTick;
                     _firstTick = false;
 
