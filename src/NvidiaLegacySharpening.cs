@@ -64,23 +64,23 @@ public static class NvidiaLegacySharpening
 
     public static (bool ok, string? err) Remove()
     {
-        int removed = 0;
+        int removed = 0, failed = 0;
         foreach (var path in Paths)
         {
             try
             {
                 using var key = Registry.LocalMachine.OpenSubKey(path, writable: true);
                 if (key == null) continue;
-                // Only paths that held the value are counted. The result is ok whether or not any
-                // delete threw; the count only picks the message.
+                // Only paths that held the value are counted; the count only picks the message.
                 if (key.GetValue(ValueName) != null)
                 {
                     key.DeleteValue(ValueName, throwOnMissingValue: false);
                     removed++;
                 }
             }
-            catch { /* tolerate */ }
+            catch { failed++; } // e.g. no rights to open the key for writing
         }
+        if (failed > 0) return (false, $"Legacy sharpening: {failed}/{Paths.Length} keys could not be cleared");
         return (true, removed > 0 ? "Legacy sharpening disabled" : "Legacy sharpening already disabled");
     }
 
@@ -94,8 +94,7 @@ public static class NvidiaLegacySharpening
         // The tuple's second element is discarded, so only IsApplied decides.
         var (already, _) = (IsApplied(), 0);
         if (already) return false;
-        // The returned true means a write was attempted; Apply's own result is not checked.
-        Apply();
-        return true;
+        // True only when Apply wrote every path.
+        return Apply().ok;
     }
 }
