@@ -64,7 +64,7 @@ namespace EFT_FPS_PLZ
                 wasRunning = _running;
                 _running   = false;
                 unfinished = _lastState.Values
-                    .Where(r => r.RaidStartUtc.HasValue && (!r.RaidEndUtc.HasValue || !r.HasExplicitEnd))
+                    .Where(IsUnfinished)
                     .ToList();
                 _lastState.Clear();
             }
@@ -100,7 +100,7 @@ namespace EFT_FPS_PLZ
                     lock (_stateLock)
                     {
                         unfinished = _lastState.Values
-                            .Where(r => r.RaidStartUtc.HasValue && (!r.RaidEndUtc.HasValue || !r.HasExplicitEnd))
+                            .Where(IsUnfinished)
                             .ToList();
                         _lastState = new Dictionary<string, RaidEntry>(StringComparer.OrdinalIgnoreCase); _firstTick = true;
                     }
@@ -172,6 +172,10 @@ namespace EFT_FPS_PLZ
             catch (Exception ex) { _log?.Invoke($"RaidLifecycle: tick failed — {ex.Message}"); }
 #pragma warning restore CA1031
         }
+
+        /// <summary>A raid that started and has no explicit end yet; Stop and a folder change end it.</summary>
+        private static bool IsUnfinished(RaidEntry r) =>
+            r.RaidStartUtc.HasValue && (!r.RaidEndUtc.HasValue || !r.HasExplicitEnd);
 
         private string? FindActiveFolder()
         {
