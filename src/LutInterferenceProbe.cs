@@ -28,9 +28,9 @@ public static class LutInterferenceProbe
         bool hdr = false;
         // Each probe swallows its own failure, so one broken source leaves the others in the line
         // and keeps the default false.
-        try { hdr = WindowsDisplayControl.ReadHdrSummary().Item2; } catch { }
+        try { hdr = WindowsDisplayControl.ReadHdrSummary().On; } catch { }
         bool acm = false;
-        try { acm = WindowsDisplayControl.ReadAcmSummary().Item2; } catch { }
+        try { acm = WindowsDisplayControl.ReadAcmSummary().On; } catch { }
         string icc = ProbeIccProfile() ?? "(none)";
         string calLoader = ProbeCalibrationLoader();
         var tools = ProbeKnownColorTools();
@@ -46,10 +46,9 @@ public static class LutInterferenceProbe
         try
         {
             var sb = new StringBuilder(260);
-            // The size is passed in a separate variable because GetICMProfileW overwrites it
-            // through the ref parameter.
-            uint size = 260; uint s = size;
-            if (!GetICMProfileW(hdc, ref s, sb)) return null;
+            // GetICMProfileW overwrites the size through the ref parameter.
+            uint size = 260;
+            if (!GetICMProfileW(hdc, ref size, sb)) return null;
             var path = sb.ToString();
             return string.IsNullOrEmpty(path) ? null : Path.GetFileName(path);
         }
