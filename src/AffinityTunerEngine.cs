@@ -88,10 +88,9 @@ namespace EFT_FPS_PLZ
 
         public int GetTotalSteps()
         {
-            var c = BuildTestConfigs().Count;
             // The extra 2 are the normal and high priority re-runs of the best setup; this must
             // match totalSteps in RunAutoTune.
-            return c + 2;
+            return BuildTestConfigs().Count + 2;
         }
 
         public int GetEstimatedSeconds()

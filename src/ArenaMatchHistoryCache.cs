@@ -87,9 +87,8 @@ public static class ArenaMatchHistoryCache
         {
             foreach (var folder in ArenaMatchLogParser.EnumerateSessionFolders(root))
             {
-                var key = folder;
-                var mtimeTicks = FolderMtimeTicks(key);
-                var known = bundle.FolderParseStamps.TryGetValue(key, out var storedTicks);
+                var mtimeTicks = FolderMtimeTicks(folder);
+                var known = bundle.FolderParseStamps.TryGetValue(folder, out var storedTicks);
 
                 // Folders whose log activity hasn't moved past the stored stamp are skipped, so
                 // only changed sessions are re-parsed.
@@ -98,17 +97,17 @@ public static class ArenaMatchHistoryCache
 
                 // The folder's old rows are removed first so that matches no longer present in a
                 // re-parse don't linger.
-                if (currentByFolder.TryGetValue(key, out var oldFolderRows))
+                if (currentByFolder.TryGetValue(folder, out var oldFolderRows))
                 {
                     foreach (var r in oldFolderRows)
                         mergeInto.Remove(EntryKey(r));
                 }
 
-                var reparsed = ArenaMatchLogParser.ParseSession(key);
+                var reparsed = ArenaMatchLogParser.ParseSession(folder);
                 foreach (var row in reparsed)
                     mergeInto[EntryKey(row)] = row;
 
-                bundle.FolderParseStamps[key] = mtimeTicks;
+                bundle.FolderParseStamps[folder] = mtimeTicks;
                 dirty = true;
             }
         }

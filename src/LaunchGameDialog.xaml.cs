@@ -109,7 +109,7 @@ namespace EFT_FPS_PLZ
             Storyboard.SetTarget(anim, target);
             // axis must name a ScaleTransform property such as "ScaleX" or "ScaleY", since the
             // path is resolved on the transform itself.
-            Storyboard.SetTargetProperty(anim, new PropertyPath($"{axis}"));
+            Storyboard.SetTargetProperty(anim, new PropertyPath(axis));
             return anim;
         }
 

@@ -91,9 +91,7 @@ public static class NvidiaLegacySharpening
     public static bool EnforceIfEnabled(bool userEnabled)
     {
         if (!userEnabled) return false; // user-controlled OFF; never touch
-        // The tuple's second element is discarded, so only IsApplied decides.
-        var (already, _) = (IsApplied(), 0);
-        if (already) return false;
+        if (IsApplied()) return false;
         // True only when Apply wrote every path.
         return Apply().ok;
     }
