@@ -34,9 +34,9 @@ namespace EFT_FPS_PLZ
             }
             else
             {
-                var two = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
+                var twoLetterLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
                 // Any UI language other than these four falls back to English.
-                lang = two switch { "fr" => "fr", "de" => "de", "es" => "es", "ru" => "ru", _ => "en" };
+                lang = twoLetterLanguage switch { "fr" => "fr", "de" => "de", "es" => "es", "ru" => "ru", _ => "en" };
                 new Settings { Language = lang }.Save();
             }
             LocalizationManager.SetLanguage(lang);

@@ -458,36 +458,36 @@ internal static class GameDetector
         // 210. Because the weights only add, an unlisted process in a game folder with a large
         // working set and a window (80 + 20 + 10 = 110) ranks above a listed name with no other
         // signal (100). Changing any weight shifts these orderings.
-        var s = 0;
+        var score = 0;
 
         // KnownGames is queried with exact-key Dictionary lookup, so it stays
         // case-insensitive by design — process names from Win32 / WinRT / WMI
         // come back in mixed casing depending on the path used to enumerate.
 #pragma warning disable CA1862
         if (KnownGames.ContainsKey(processName))
-            s += 100;
+            score += 100;
 #pragma warning restore CA1862
 
         // The null-or-empty check is what lets ScoreProcess accept a missing path: such a process
         // just earns no path points. IsInGameDirectory itself has no null check, so this guard
         // must stay ahead of the call.
         if (!string.IsNullOrEmpty(exePath) && IsInGameDirectory(exePath))
-            s += 80;
+            score += 80;
 
         // The L suffix keeps the threshold a long, matching workingSetBytes: 500L * 1024 * 1024 =
         // 524,288,000 bytes (500 MiB). The test is strict, so a working set of exactly 524,288,000
         // bytes earns nothing. Zero or negative values also earn nothing.
         if (workingSetBytes > 500L * 1024 * 1024)   // 500 MB
-            s += 20;
+            score += 20;
 
         // The window signal is the lightest weight. On its own it can never lift a process above
         // one that has any other signal.
         if (hasMainWindow)
-            s += 10;
+            score += 10;
 
         // The value only has meaning relative to other scores. A process with no signals scores 0,
         // and equal scores are possible, so ties are left to whoever sorts the results.
-        return s;
+        return score;
     }
 
     /// <summary>

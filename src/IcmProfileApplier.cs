@@ -245,8 +245,8 @@ public static class IcmProfileApplier
     {
         // 12 bytes of signature, reserved and type plus at least the 6-byte table header.
         if (size < 18) return null;
-        uint driverType = ReadU32BE(icc, offset + 8);
-        return driverType switch
+        uint vcgtType = ReadU32BE(icc, offset + 8);
+        return vcgtType switch
         {
             0 => ParseVcgtTable(icc, offset + 12, size - 12),
             1 => ParseVcgtFormula(icc, offset + 12),

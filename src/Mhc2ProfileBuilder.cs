@@ -61,9 +61,9 @@ public static class Mhc2ProfileBuilder
 
         // Worked sizes: the tag table is 4 + 11 × 12 = 136 bytes, so element data starts at 128 +
         // 136 = 264.
-        int tagDataStart = 128;                              // header
+        int tagTableStart = 128;                             // header
         int tagTableSize = 4 + tagDefs.Length * 12;          // count + entries
-        int elementDataStart = tagDataStart + tagTableSize;  // element data begins here
+        int elementDataStart = tagTableStart + tagTableSize;  // element data begins here
 
         // Compute element offsets (4-byte aligned)
         var elementOffsets = new int[tagDefs.Length];

@@ -239,10 +239,10 @@ namespace EFT_FPS_PLZ
             {
                 foreach (var folder in RaidLogParser.EnumerateSessionFolders(root))
                 {
-                    DateTime c;
-                    try { c = Directory.GetCreationTimeUtc(folder); }
+                    DateTime created;
+                    try { created = Directory.GetCreationTimeUtc(folder); }
                     catch { continue; }
-                    if (c > newest) { newest = c; newestFolder = folder; }
+                    if (created > newest) { newest = created; newestFolder = folder; }
                 }
             }
             return newestFolder;
