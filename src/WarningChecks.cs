@@ -1,7 +1,6 @@
 using System.Management;
 using EFT_FPS_PLZ.ViewModels;
 using Microsoft.Win32;
-using DriveInfo = System.IO.DriveInfo;
 
 namespace EFT_FPS_PLZ;
 
@@ -48,7 +47,7 @@ public static class WarningChecks
 
         // ── Static checks ────────────────────────────────────────────────────
 
-        // 1. Install drive is rotational (HDD or hybrid SSHD).
+        // Install drive is rotational (HDD or hybrid SSHD).
         if (!string.IsNullOrEmpty(profile?.ExePath))
         {
             // null means the drive type could not be determined and is treated like a
@@ -120,7 +119,7 @@ public static class WarningChecks
             }
         }
 
-        // 4. Resizable BAR — supported but off system-wide (Warning) OR on system-wide but off for the game (Info).
+        // Resizable BAR — supported but off system-wide (Warning) OR on system-wide but off for the game (Info).
         if (hasNvidiaGpu)
         {
             try
@@ -158,7 +157,7 @@ public static class WarningChecks
             catch { /* never throws out of live-check loop */ }
         }
 
-        // 6. Peak CPU temperature — live max or current-session peak, otherwise the last session's peak.
+        // Peak CPU temperature — live max or current-session peak, otherwise the last session's peak.
         float cpuTempPeak = Math.Max(currentMaxCpuTempC, settings.CurrentSession.MaxCpuTempC);
         if (cpuTempPeak > CpuTempThresholdC)
         {
@@ -182,7 +181,7 @@ public static class WarningChecks
                 MessageArgs:   [settings.LastSession.MaxCpuTempC.ToString("F0")]));
         }
 
-        // 7. Sustained high CPU usage streak longer than 30 s.
+        // Sustained high CPU usage streak longer than 30 s.
         if (settings.CurrentSession.MaxHighCpuStreakSeconds > HighCpuStreakThresholdSeconds)
         {
             result.Add(new AppWarning(
@@ -205,7 +204,7 @@ public static class WarningChecks
                 MessageArgs:   [Math.Round(settings.LastSession.MaxHighCpuStreakSeconds).ToString()]));
         }
 
-        // 8. Peak GPU temperature.
+        // Peak GPU temperature.
         float gpuTempPeak = Math.Max(currentMaxGpuTempC, settings.CurrentSession.MaxGpuTempC);
         if (gpuTempPeak > GpuTempThresholdC)
         {
@@ -229,7 +228,7 @@ public static class WarningChecks
                 MessageArgs:   [settings.LastSession.MaxGpuTempC.ToString("F0")]));
         }
 
-        // 9. Loudness Equalization enabled by user but its install on the device failed.
+        // Loudness Equalization enabled by user but its install on the device failed.
         if (leqEnabledByUser && !string.IsNullOrEmpty(leqDeviceGuid))
         {
             try
@@ -248,8 +247,8 @@ public static class WarningChecks
             catch { /* registry access best-effort */ }
         }
 
-        // 11. NVIDIA Reflex disabled for the active game profile (Info).
-        //     Checks Graphics.ini NVidiaReflex=Off.
+        // NVIDIA Reflex disabled for the active game profile (Info).
+        // Checks Graphics.ini NVidiaReflex=Off.
         if (hasNvidiaGpu)
         {
             try
