@@ -156,6 +156,15 @@ namespace EFT_FPS_PLZ
             }
         }
 
+        /// <summary>
+        /// Highest average FPS wins, and the 1 % low breaks ties; null when no setup completed.
+        /// </summary>
+        public static TunerTestConfig? PickBest(IEnumerable<TunerTestConfig> configs) => configs
+            .Where(c => c.Completed)
+            .OrderByDescending(c => c.AvgFps)
+            .ThenByDescending(c => c.OnePercentLow)
+            .FirstOrDefault();
+
         public async Task<List<TunerTestConfig>> RunAutoTune(int gamePid, CancellationToken ct)
         {
             var affinityConfigs = BuildTestConfigs();
@@ -170,12 +179,7 @@ namespace EFT_FPS_PLZ
                 await RunSingleBenchmark(config, gamePid, ct);
             }
 
-            // Highest average FPS wins, and the 1 % low breaks ties.
-            var best = affinityConfigs
-                .Where(c => c.Completed)
-                .OrderByDescending(c => c.AvgFps)
-                .ThenByDescending(c => c.OnePercentLow)
-                .FirstOrDefault();
+            var best = PickBest(affinityConfigs);
 
             // If no affinity setup completed, the priority re-runs are skipped, so fewer than
             // totalSteps progress events are raised.

@@ -287,8 +287,7 @@ public partial class MainWindow : Window
             lstTuneResults.ItemsSource = results.Select(r => r.Completed
                 ? string.Format(L("TuneResultRow"), r.Label, r.AvgFps, r.OnePercentLow, r.HighFps, r.LowFps, r.AvgCpuUsage, r.AvgGpuUsage)
                 : string.Format(L("TuneResultNoFps"), r.Label)).ToList();
-            var best = results.Where(r => r.Completed)
-                .OrderByDescending(r => r.AvgFps).ThenByDescending(r => r.OnePercentLow).FirstOrDefault();
+            var best = AffinityTunerEngine.PickBest(results);
             if (best == null)
             {
                 txtTuneProgress.Text = L("TuneNoFps");
