@@ -55,7 +55,8 @@ public class FpsTests
         // One mode sample per run of equal frames: each transition once.
         int runs = 1 + capture.Fps.Zip(capture.Fps.Skip(1)).Count(p => p.First.Fps != p.Second.Fps);
         Assert.Equal(runs, capture.Modes.Count);
-        Assert.Equal(Mode.HardwareIndependentFlip, capture.Modes[0].Mode);
+        // The capture may open at any row of the replayed stream; the first mode is its first frame's.
+        Assert.Equal(capture.Fps[0].Fps == 100.0 ? Mode.HardwareIndependentFlip : Mode.ComposedFlip, capture.Modes[0].Mode);
         Assert.All(capture.Modes.Zip(capture.Modes.Skip(1)), p => Assert.NotEqual(p.First.Mode, p.Second.Mode));
     }
 
